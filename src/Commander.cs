@@ -155,7 +155,7 @@ namespace HID_Test_Application
 
 					if (startAddr + readLength > endAddr)
 					{
-						readLength = (byte)(endAddr - startAddr + 1);
+						readLength = (byte)(endAddr - startAddr);
 						isLastPartialTempBuf = true;
 					}
 
@@ -218,7 +218,7 @@ namespace HID_Test_Application
 
 					if (startAddr + writeLength > endAddr)
 					{
-						writeLength = (byte)(endAddr - startAddr + 1);
+						writeLength = (byte)(endAddr - startAddr);
 						isLastPartialTempBuf = true;
 					}
 
@@ -490,6 +490,7 @@ namespace HID_Test_Application
 
 				// HID Guid
 				HidApiDeclarations.HidD_GetHidGuid(ref hidGuid);
+				HidGuid = hidGuid;
 				cachedDeviceName = hidGuid.ToString();
 
 				// find HID device from GUID
