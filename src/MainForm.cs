@@ -16,6 +16,9 @@ namespace HID_Test_Application
 		internal IntPtr DeviceNotificationHandle;
 		private Device[] DeviceList;
 
+		/// <summary>
+		/// Builds the controls; Common writes to the results box
+		/// </summary>
 		public MainForm()
 		{
 			Text = "HID Test Application";
