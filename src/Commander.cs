@@ -135,7 +135,7 @@ namespace HID_Test_Application
 				// Get Block ID
 				currentBlockID = (byte)(startAddr / BlockSize);
 				// Read Block
-				CmdFlashBlockOperation(currentBlockID, FlashOperation.Read);
+				if (!CmdFlashBlockOperation(currentBlockID, FlashOperation.Read)) return false;
 
 				// blockOffset is a byte, so offsets are only correct for block sizes up to 256.
 				blockOffset = (byte)(startAddr % BlockSize);
@@ -160,7 +160,7 @@ namespace HID_Test_Application
 					}
 
 					// Read Data from TempBuf
-					CmdTempBufSequentialRead(blockOffset, readLength);
+					if (!CmdTempBufSequentialRead(blockOffset, readLength)) return false;
 
 					for (int index2 = 0; index2 < readLength; index2++)
 						buffer[index + index2] = ReadData[index2];
@@ -197,7 +197,7 @@ namespace HID_Test_Application
 				// Get Block ID
 				currentBlockID = (byte)(startAddr / BlockSize);
 				// Read Block
-				CmdFlashBlockOperation(currentBlockID, FlashOperation.Read);
+				if (!CmdFlashBlockOperation(currentBlockID, FlashOperation.Read)) return false;
 
 				// Set Base Address of TempBuf
 				blockOffset = (byte)(startAddr % BlockSize);
@@ -238,7 +238,7 @@ namespace HID_Test_Application
 				}
 
 				// Write TempBuf to Flex FLASH Block
-				CmdFlashBlockOperation(currentBlockID, FlashOperation.Write);
+				if (!CmdFlashBlockOperation(currentBlockID, FlashOperation.Write)) return false;
 
 				Common.DisplayResultSameLine(".");
 			}
@@ -617,6 +617,10 @@ namespace HID_Test_Application
 				{
 					Common.DisplayResultNextLine("Device is found.");
 					DeviceDetected = false;
+					// The device doesn't answer, so its handles are closed
+					FileIOApiDeclarations.CloseHandle(_HIDHandle);
+					FileIOApiDeclarations.CloseHandle(_ReadHandle);
+					FileIOApiDeclarations.CloseHandle(_WriteHandle);
 				}
 			}
 			else Common.DisplayResultNextLine("Device is not found.");

@@ -79,8 +79,10 @@ namespace HID_Test_Application
 			try
 			{
 				byte[] buffer = new byte[Convert.ToUInt16(LengthBox.Text)];
-				Commander.Read(Convert.ToUInt16(AddressBox.Text, 16), (ushort)buffer.Length, buffer, 0);
-				Common.DisplayResultNextLine(BitConverter.ToString(buffer).Replace('-', ' '));
+				if (Commander.Read(Convert.ToUInt16(AddressBox.Text, 16), (ushort)buffer.Length, buffer, 0))
+					Common.DisplayResultNextLine(BitConverter.ToString(buffer).Replace('-', ' '));
+				else
+					Common.DisplayResultNextLine("Read failed.");
 			}
 			catch (Exception ex)
 			{

@@ -22,16 +22,17 @@ static const DEVICE Devices[2] = {
 
 /* The flash device: 256 blocks of 256 bytes, a temp buffer and its write pointer */
 static uint8_t Flash[256 * 256], TempBuf[256], WritePointer, Reply[8];
+static int Open[2];
 
 __attribute__((constructor)) static void EraseFlash(void)
 {
 	memset(Flash, 0xFF, sizeof Flash);
 }
 
-/* Device index of a handle, or -1 */
+/* Device index of an open handle, or -1 */
 static int DeviceOf(int handle)
 {
-	return handle >= HANDLE_BASE && handle < HANDLE_BASE + 2 ? handle - HANDLE_BASE : -1;
+	return handle >= HANDLE_BASE && handle < HANDLE_BASE + 2 && Open[handle - HANDLE_BASE] ? handle - HANDLE_BASE : -1;
 }
 
 /* The device's answer to one 8-byte message */
@@ -149,11 +150,20 @@ int CreateFile(const char *name, unsigned access, int share, void *security, int
 {
 	int d;
 	for (d = 0; d < 2; d++)
-		if (name && !strcmp(name, Devices[d].path)) return HANDLE_BASE + d;
+		if (name && !strcmp(name, Devices[d].path))
+		{
+			Open[d] = 1;
+			return HANDLE_BASE + d;
+		}
 	return -1;
 }
 
-int CloseHandle(int handle) { return DeviceOf(handle) >= 0; }
+int CloseHandle(int handle)
+{
+	int d = DeviceOf(handle);
+	if (d >= 0) Open[d] = 0;
+	return d >= 0;
+}
 
 /* user32.dll: a handle only for a device-interface filter of the HID class */
 typedef struct { uint32_t dbcc_size, dbcc_devicetype, dbcc_reserved; GUID dbcc_classguid; } DEV_BROADCAST_DEVICEINTERFACE;

@@ -55,6 +55,12 @@ namespace HIDTestApplication.Tests
 			form.LengthBox.Text = "20";
 			form.ReadButton.PerformClick();
 			Assert.Equal("FF FF 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F 10 11 FF", LastLine(form));
+
+			// The device's handle is closed when another is searched for: the read fails
+			form.ProductIDBox.Text = "9999";
+			form.FindButton.PerformClick();
+			form.ReadButton.PerformClick();
+			Assert.Equal("Read failed.", LastLine(form));
 		}
 
 		[Fact]
