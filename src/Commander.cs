@@ -285,15 +285,15 @@ namespace HID_Test_Application
 			MessageBuffer[2] = (byte)'k';
 
 			// block
-			MessageBuffer[3] = (byte)blockID;
+			MessageBuffer[3] = blockID;
 
 			// page
-			MessageBuffer[4] = (byte)0x00;
+			MessageBuffer[4] = 0x00;
 
 			// operation
 			MessageBuffer[5] = (byte)operation;
 
-			bool retVal = Execute(); ;
+			bool retVal = Execute();
 
 			if (retVal)
 				BlockSize = (ushort)(ResponseBuffer[1] * BLOCK_SIZE_UNIT);
@@ -307,9 +307,9 @@ namespace HID_Test_Application
 			MessageBuffer[0] = CMD_SET_GET_TEMPBUF_WRITE_ADDRESS;
 
 			// write address
-			MessageBuffer[1] = (byte)writeAddress;
+			MessageBuffer[1] = writeAddress;
 
-			MessageBuffer[2] = (byte)0x00;
+			MessageBuffer[2] = 0x00;
 
 			bool retVal = Execute();
 
