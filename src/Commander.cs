@@ -470,7 +470,6 @@ namespace HID_Test_Application
 
 			bool deviceFound = false;
 			string[] devicePathName = new string[128];
-			string cachedDeviceName;
 
 			Guid hidGuid = Guid.Empty;
 			int memberIndex = 0, result = 0;
@@ -491,7 +490,6 @@ namespace HID_Test_Application
 				// HID Guid
 				HidApiDeclarations.HidD_GetHidGuid(ref hidGuid);
 				HidGuid = hidGuid;
-				cachedDeviceName = hidGuid.ToString();
 
 				// find HID device from GUID
 				deviceFound = _MyDeviceManagement.FindDeviceFromGuid(hidGuid, ref devicePathName);
@@ -642,11 +640,9 @@ namespace HID_Test_Application
 
 		public string DeviceInfoToString()
 		{
-			string str = "";
-			str = "PartNo = " + this.PartNumber.ToString("X")
+			return "PartNo = " + this.PartNumber.ToString("X")
 				+ ", Version = " + (Version / (float)100).ToString("F")
 				+ " Revision = " + Revision.ToString("D");
-			return str;
 		}
 		#region Commander Definitions
 
