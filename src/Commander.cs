@@ -162,8 +162,8 @@ namespace HID_Test_Application
 					// Read Data from TempBuf
 					if (!CmdTempBufSequentialRead(blockOffset, readLength)) return false;
 
-					for (int index2 = 0; index2 < readLength; index2++)
-						buffer[index + index2] = ReadData[index2];
+					for (int i = 0; i < readLength; i++)
+						buffer[index + i] = ReadData[i];
 
 					// Update Pointer
 					blockOffset += readLength;
@@ -517,13 +517,13 @@ namespace HID_Test_Application
 							if (deviceFound)
 							{
 								// Check Device Capabilities
-								foreach (Device l in DeviceList)
+								foreach (Device device in DeviceList)
 								{
 									// A match needs both the vendor and product ID of a list entry
 									// plus a nonzero feature report length. Without that length,
 									// Execute cannot send anything.
-									deviceFound = ((_MyHID.DeviceAttributes.VendorID == l.VendorID)
-													&& (_MyHID.DeviceAttributes.ProductID == l.ProductID)
+									deviceFound = ((_MyHID.DeviceAttributes.VendorID == device.VendorID)
+													&& (_MyHID.DeviceAttributes.ProductID == device.ProductID)
 													&& (_MyHID.Capabilities.FeatureReportByteLength > 0));
 
 									if (deviceFound)
