@@ -18,11 +18,11 @@ namespace HID_Test_Application
 
 		// HIDCommands
 		public const byte CMD_MIN = 0x80;
-		public const byte CMD_GET_DEVICE_INFO = 0x80 + 0x01;
-		public const byte CMD_FLASH_BLOCK_OPERATION = 0x80 + 0x02;
-		public const byte CMD_SET_GET_TEMPBUF_WRITE_ADDRESS = 0x80 + 0x03;
-		public const byte CMD_TEMPBUF_SEQUENTIAL_WRITE = 0x80 + 0x04;
-		public const byte CMD_TEMPBUF_SEQUENTIAL_READ = 0x80 + 0x05;
+		public const byte CMD_GET_DEVICE_INFO = CMD_MIN + 0x01;
+		public const byte CMD_FLASH_BLOCK_OPERATION = CMD_MIN + 0x02;
+		public const byte CMD_SET_GET_TEMPBUF_WRITE_ADDRESS = CMD_MIN + 0x03;
+		public const byte CMD_TEMPBUF_SEQUENTIAL_WRITE = CMD_MIN + 0x04;
+		public const byte CMD_TEMPBUF_SEQUENTIAL_READ = CMD_MIN + 0x05;
 
 		// HIDResponseError
 		public const byte ERR_OK = 0x00;

@@ -94,7 +94,7 @@ namespace HIDTestApplication.Tests
 		public void DeviceRemoval_SearchesAgain()
 		{
 			MainForm form = Find("1234", "5678");
-			object[] args = { Message.Create(form.Handle, 0x219, (IntPtr)0x8004, IntPtr.Zero) };
+			object[] args = { Message.Create(form.Handle, DeviceManagementApiDeclarations.WM_DEVICECHANGE, (IntPtr)DeviceManagementApiDeclarations.DBT_DEVICEREMOVECOMPLETE, IntPtr.Zero) };
 			typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
 			Assert.Equal(Found + "\n" + Found, form.ResultBox.Text);
 		}
